@@ -1,0 +1,6 @@
+using PleasePayMe.Api.Contracts;
+
+namespace PleasePayMe.Api.Contracts;
+
+/// <summary>Ответ GET /api/budgets (все планы пользователя).</summary>
+public sealed record BudgetsListOut(IReadOnlyList<BudgetStatusOut> Items);

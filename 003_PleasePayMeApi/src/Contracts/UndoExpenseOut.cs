@@ -1,0 +1,4 @@
+namespace PleasePayMe.Api.Contracts;
+
+/// <summary>Ответ на удаление траты: сумма возврата и срез после отмены.</summary>
+public sealed record UndoExpenseOut(decimal DeletedAmount, BudgetStatusOut Status);

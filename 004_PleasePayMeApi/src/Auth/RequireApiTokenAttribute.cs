@@ -1,0 +1,33 @@
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.Filters;
+using PleasePayMe.Application.Options;
+using Microsoft.Extensions.Options;
+
+namespace PleasePayMe.Api.Auth;
+
+/// <summary>
+/// Проверяет заголовок <c>X-API-KEY</c> (совпадает с API_TOKEN на сервере).
+/// </summary>
+public sealed class RequireApiTokenAttribute : Attribute, IAsyncActionFilter
+{
+    public async Task OnActionExecutionAsync(ActionExecutingContext context, ActionExecutionDelegate next)
+    {
+        var expected = context.HttpContext.RequestServices.GetRequiredService<IOptions<ApiMobileOptions>>().Value.ApiToken;
+        string? provided = null;
+        if (context.HttpContext.Request.Headers.TryGetValue("X-API-KEY", out var hv))
+        {
+            // Only the first header value is compared; ordinal comparison means case matters.
+            provided = hv.FirstOrDefault();
+        }
+
+        // An unset server token rejects every request, so a missing configuration never opens the
+        // endpoint.
+        if (string.IsNullOrEmpty(expected) || !string.Equals(provided, expected, StringComparison.Ordinal))
+        {
+            context.Result = new UnauthorizedObjectResult(new { detail = "Invalid API token." });
+            return;
+        }
+
+        await next();
+    }
+}
