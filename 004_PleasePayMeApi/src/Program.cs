@@ -3,12 +3,10 @@ using PleasePayMe.Api.Extensions;
 using PleasePayMe.Api.Middleware;
 using PleasePayMe.Api.Options;
 using PleasePayMe.Application.Abstractions;
+using PleasePayMe.Infrastructure;
 using PleasePayMe.Infrastructure.Admin;
-using PleasePayMe.Infrastructure.Conversation;
+using PleasePayMe.Infrastructure.Data;
 using PleasePayMe.Infrastructure.Db;
-using PleasePayMe.Infrastructure.Http;
-using PleasePayMe.Infrastructure.Stickers;
-using PleasePayMe.Infrastructure.Yandex;
 
 var builder = WebApplication.CreateBuilder(args);
 
@@ -17,7 +15,6 @@ var builder = WebApplication.CreateBuilder(args);
 var appOptions = builder.Configuration.GetSection(AppOptions.SectionName).Get<AppOptions>() ?? new AppOptions();
 
 builder.Services.Configure<AppOptions>(builder.Configuration.GetSection(AppOptions.SectionName));
-builder.Services.Configure<YandexDiskSettings>(builder.Configuration.GetSection(YandexDiskSettings.SectionName));
 
 builder.Services.AddPleasePayApi(builder.Configuration);
 
@@ -26,16 +23,10 @@ builder.Services.AddControllers().AddJsonOptions(static o =>
     PleasePayMe.Infrastructure.Db.PleasePayJson.ConfigureJsonSerializerOptions(o.JsonSerializerOptions);
 });
 builder.Services.AddRazorPages();
-builder.Services.AddScoped<TelegramInitDataValidator>();
-builder.Services.AddScoped<JwtIssuer>();
-builder.Services.AddScoped<IYandexOAuthClient, YandexOAuthClient>();
-builder.Services.AddPleasePayDb(builder.Configuration);
-builder.Services.AddHttpClient<IOfficialApi, OfficialApiClient>()
-    .ConfigureHttpClient(c => c.Timeout = TimeSpan.FromSeconds(10));
-builder.Services.AddScoped<IConversationLockStore, PgConversationLockStore>();
-builder.Services.AddScoped<IExpenseWithReceiptRepository, ExpenseWithReceiptRepository>();
+builder.Services.AddScoped<JwtTokenService>();
+builder.Services.AddHttpClient<IYandexOAuthClient, YandexOAuthClient>();
+builder.Services.AddInfrastructure(builder.Configuration);
 builder.Services.AddScoped<IAdminBudgetReadService, AdminBudgetReadService>();
-builder.Services.AddScoped<IStickerAssetResolver, PleasePayStickerAssetResolver>();
 // The login flow is registered only when Yandex is fully configured, so resolving it elsewhere
 // yields null when it is not.
 if (appOptions.IsYandexConfigured)
@@ -58,6 +49,12 @@ builder.Services.AddCors(options =>
 });
 
 var app = builder.Build();
+
+// The schema is created when the database has none; there are no migrations.
+using (var scope = app.Services.CreateScope())
+{
+    await scope.ServiceProvider.GetRequiredService<AppDbContext>().Database.EnsureCreatedAsync();
+}
 
 // CORS runs before the exception middleware, so problem responses carry CORS headers too.
 app.UseCors(Cors.MiniAppPolicy);

@@ -139,7 +139,7 @@ public sealed class JobService(AppDbContext db) : IJobService
             percent,
             job.WeekendPolicy,
             job.IsActive,
-            upcoming.Select(p => new UpcomingPayDto(p.Date, p.DayOfMonth, p.Amount, p.Percent)).ToList());
+            upcoming.Select(p => new UpcomingPayDto(p.Date, p.NominalDay, p.Percent, p.Amount)).ToList());
     }
 
     private async Task EnsureUserAsync(long userId, CancellationToken ct)

@@ -3,11 +3,11 @@ using System.Security.Claims;
 using System.Text;
 using Microsoft.Extensions.Options;
 using Microsoft.IdentityModel.Tokens;
-using PleasePayMe.Application.Options;
+using PleasePayMe.Api.Options;
 
 namespace PleasePayMe.Api.Auth;
 
-public sealed class JwtTokenService(IOptions<JwtOptions> options)
+public sealed class JwtTokenService(IOptions<AppOptions> options)
 {
     public string CreateAccessToken(long userId, string? firstName, string? lastName, string? username)
     {
@@ -15,7 +15,7 @@ public sealed class JwtTokenService(IOptions<JwtOptions> options)
         // The key is the UTF-8 bytes of the configured string; HMAC-SHA256 signing fails if it is
         // shorter than 256 bits.
         var creds = new SigningCredentials(
-            new SymmetricSecurityKey(Encoding.UTF8.GetBytes(opts.SigningKey)),
+            new SymmetricSecurityKey(Encoding.UTF8.GetBytes(opts.JwtSecret)),
             SecurityAlgorithms.HmacSha256);
 
         // user_id is always present and is what GetUserId reads back; name claims are added only
@@ -29,10 +29,10 @@ public sealed class JwtTokenService(IOptions<JwtOptions> options)
         if (!string.IsNullOrWhiteSpace(username)) claims.Add(new Claim("username", username));
 
         var token = new JwtSecurityToken(
-            issuer: opts.Issuer,
-            audience: opts.Audience,
+            issuer: null,
+            audience: null,
             claims: claims,
-            expires: DateTime.UtcNow.AddMinutes(opts.ExpirationMinutes),
+            expires: DateTime.UtcNow.AddSeconds(opts.JwtTtlSeconds),
             signingCredentials: creds);
         return new JwtSecurityTokenHandler().WriteToken(token);
     }

@@ -1,6 +1,6 @@
 using System.Net.Http.Json;
 using System.Text.Json.Serialization;
-using PleasePayMe.Application.Options;
+using PleasePayMe.Api.Options;
 using Microsoft.Extensions.Options;
 
 namespace PleasePayMe.Api.Auth;
@@ -15,7 +15,7 @@ public sealed record YandexProfile(long YandexId, string? Login, string? FirstNa
 
 public sealed class YandexOAuthClient(
     HttpClient httpClient,
-    IOptions<YandexOAuthOptions> options) : IYandexOAuthClient
+    IOptions<AppOptions> options) : IYandexOAuthClient
 {
     /// <summary>
     /// Exchanges an authorization code for an access token using the client credentials from
@@ -25,19 +25,19 @@ public sealed class YandexOAuthClient(
     {
         var cfg = options.Value;
         // Checked before any network call so missing configuration fails fast.
-        if (string.IsNullOrWhiteSpace(cfg.ClientId) || string.IsNullOrWhiteSpace(cfg.ClientSecret))
+        if (string.IsNullOrWhiteSpace(cfg.YandexClientId) || string.IsNullOrWhiteSpace(cfg.YandexClientSecret))
         {
             throw new InvalidOperationException("Yandex OAuth env is not configured.");
         }
 
         var response = await httpClient.PostAsync(
-            "https://oauth.yandex.ru/token",
+            $"{cfg.YandexOAuthBaseUrl.TrimEnd('/')}/token",
             new FormUrlEncodedContent(new Dictionary<string, string>(StringComparer.Ordinal)
             {
                 ["grant_type"] = "authorization_code",
                 ["code"] = code,
-                ["client_id"] = cfg.ClientId!,
-                ["client_secret"] = cfg.ClientSecret!,
+                ["client_id"] = cfg.YandexClientId,
+                ["client_secret"] = cfg.YandexClientSecret,
                 ["redirect_uri"] = redirectUri
             }),
             cancellationToken);
@@ -60,7 +60,7 @@ public sealed class YandexOAuthClient(
     /// </summary>
     public async Task<YandexProfile> GetProfileAsync(string accessToken, CancellationToken cancellationToken)
     {
-        using var request = new HttpRequestMessage(HttpMethod.Get, "https://login.yandex.ru/info?format=json");
+        using var request = new HttpRequestMessage(HttpMethod.Get, $"{options.Value.YandexLoginBaseUrl.TrimEnd('/')}/info?format=json");
         request.Headers.TryAddWithoutValidation("Authorization", $"OAuth {accessToken}");
         var response = await httpClient.SendAsync(request, cancellationToken);
         var body = await response.Content.ReadFromJsonAsync<YandexProfileResponse>(cancellationToken: cancellationToken)

@@ -19,21 +19,21 @@ public sealed record AuthSessionOut(
 /// before any handler sees the request.
 /// </summary>
 public sealed record TelegramLoginIn(
-    [property: Range(1, long.MaxValue)] long Id,
-    [property: StringLength(256, MinimumLength = 1)] string FirstName,
+    [Range(1, long.MaxValue)] long Id,
+    [StringLength(256, MinimumLength = 1)] string FirstName,
     string? LastName,
     string? Username,
     string? PhotoUrl,
-    [property: Range(1, long.MaxValue)] long AuthDate,
-    [property: Length(64, 64)] string Hash);
+    [Range(1, long.MaxValue)] long AuthDate,
+    [Length(64, 64)] string Hash);
 
 /// <summary>
 /// Same bounds as the widget login but with no hash or date, so only the field shapes are checked
 /// here.
 /// </summary>
 public sealed record InternalAuthIn(
-    [property: Range(1, long.MaxValue)] long UserId,
-    [property: StringLength(256, MinimumLength = 1)] string FirstName,
+    [Range(1, long.MaxValue)] long UserId,
+    [StringLength(256, MinimumLength = 1)] string FirstName,
     string? LastName,
     string? Username);
 
@@ -41,11 +41,11 @@ public sealed record InternalAuthIn(
 /// Code and redirect URI must both be non-empty; the caps bound request size.
 /// </summary>
 public sealed record YandexLoginIn(
-    [property: StringLength(8192, MinimumLength = 1)] string Code,
-    [property: StringLength(2048, MinimumLength = 1)] string RedirectUri);
+    [StringLength(8192, MinimumLength = 1)] string Code,
+    [StringLength(2048, MinimumLength = 1)] string RedirectUri);
 
 public sealed record TelegramLinkCompleteIn(
-    [property: StringLength(256, MinimumLength = 1)] string Token);
+    [StringLength(256, MinimumLength = 1)] string Token);
 
 public sealed record TelegramLinkCompleteOut(bool Linked);
 

@@ -6,7 +6,7 @@ namespace PleasePayMe.Api.Contracts;
 /// TotalAmount must be at least 0.01, so a zero budget fails validation.
 /// </summary>
 public sealed record BudgetCreateIn(
-    [property: Range(0.01, 10_000_000_000)] decimal TotalAmount,
+    [Range(0.01, 10_000_000_000)] decimal TotalAmount,
     DateOnly EndDate,
     string? Name = null,
     DateOnly? StartDate = null,

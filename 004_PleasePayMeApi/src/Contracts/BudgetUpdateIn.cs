@@ -6,7 +6,7 @@ namespace PleasePayMe.Api.Contracts;
 /// Null fields are optional; the range check only applies when TotalAmount is supplied.
 /// </summary>
 public sealed record BudgetUpdateIn(
-    [property: Range(0.01, 10_000_000_000)] decimal? TotalAmount = null,
+    [Range(0.01, 10_000_000_000)] decimal? TotalAmount = null,
     DateOnly? EndDate = null,
     DateOnly? StartDate = null,
     string? Name = null,
@@ -18,7 +18,7 @@ public sealed record BudgetActiveIn(bool IsActive);
 /// Unlike the update shape, TotalAmount and EndDate are required here.
 /// </summary>
 public sealed record BudgetUpsertIn(
-    [property: Range(0.01, 10_000_000_000)] decimal TotalAmount,
+    [Range(0.01, 10_000_000_000)] decimal TotalAmount,
     DateOnly EndDate,
     bool ResetExpenses,
     string? Name,

@@ -6,7 +6,7 @@ namespace PleasePayMe.Api.Contracts;
 /// Amount may be exactly zero; date and budget are optional.
 /// </summary>
 public sealed record ExpenseCreateIn(
-    [property: Range(0, 10_000_000_000)] decimal Amount,
+    [Range(0, 10_000_000_000)] decimal Amount,
     string? Note,
     DateOnly? SpentAt,
     long? BudgetId);

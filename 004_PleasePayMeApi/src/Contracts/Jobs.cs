@@ -51,11 +51,6 @@ public sealed record JobUpsertIn(
     string WeekendPolicy,
     bool IsActive);
 
-public sealed record UpcomingPayOut(
-    long Id,
-    int Sequence,
-    DateTime PayDate);
-
 public sealed record JobOut(
     long Id,
     long UserId,

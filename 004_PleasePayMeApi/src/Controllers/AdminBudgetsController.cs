@@ -23,7 +23,7 @@ public sealed class AdminBudgetsController : ControllerBase
         var items = await HttpContext.RequestServices
             .GetRequiredService<IAdminBudgetReadService>()
             .ListAllActiveBudgetsAsync(ct);
-        return Ok(AdminBudgetMapper.ToOut(items));
+        return Ok(new BudgetsListOut(items.Select(ApiMapper.ToOut).ToArray()));
     }
 
     [HttpGet("{userId:long}")]

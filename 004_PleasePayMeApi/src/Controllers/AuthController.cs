@@ -3,7 +3,9 @@ using Microsoft.AspNetCore.Mvc;
 using PleasePayMe.Api.Auth;
 using PleasePayMe.Api.Contracts;
 using PleasePayMe.Api.Options;
-using PleasePayMe.Infrastructure.Yandex;
+using PleasePayMe.Application.Abstractions;
+using PleasePayMe.Domain;
+using Microsoft.Extensions.Options;
 
 namespace PleasePayMe.Api.Controllers;
 
@@ -28,9 +30,13 @@ public sealed class AuthController : ControllerBase
         using var scope = HttpContext.RequestServices.CreateScope();
         var tgFlow = scope.ServiceProvider.GetService<IYandexTelegramLoginFlow>();
         var yandexConfigured = tgFlow is not null;
-        // Both flags reflect the same condition: Yandex login and Telegram linking share one
-        // configuration.
-        return Ok(new AuthProvidersOut(yandexConfigured, yandexConfigured));
+        // Yandex login and Telegram linking share one configuration; client id and redirect URI
+        // are given only when it is complete.
+        var opts = scope.ServiceProvider.GetRequiredService<IOptions<AppOptions>>().Value;
+        return Ok(new AuthProvidersOut(new YandexProviderOut(
+            yandexConfigured,
+            yandexConfigured ? opts.YandexClientId : null,
+            yandexConfigured ? opts.ResolvedYandexRedirectUris[0] : null)));
     }
 
     [HttpPost("yandex")]
@@ -41,29 +47,28 @@ public sealed class AuthController : ControllerBase
         CancellationToken cancellationToken)
     {
         using var scope = HttpContext.RequestServices.CreateScope();
-        var users = scope.ServiceProvider.GetRequiredService<IUserResolver>();
-        var jwtIssuer = scope.ServiceProvider.GetRequiredService<JwtIssuer>();
+        var jwtIssuer = scope.ServiceProvider.GetRequiredService<JwtTokenService>();
 
         // Identity comes only from the user info Yandex returns for the access token, not from the
         // request body.
-        var yandexUser = await yandex.GetUserInfoAsync(body.AccessToken, cancellationToken);
-        var display = JwtIssuer.BuildDisplayName(yandexUser.RealName, yandexUser.FirstName, yandexUser.LastName);
-
-        var user = await users.ResolveByYandexIdAsync(yandexUser.Id, display, yandexUser.Email, yandexUser.Login);
-
-        var token = jwtIssuer.EncodeSession(user.Id, "yandex");
-        var out_ = new AuthSessionOut
+        YandexProfile yandexUser;
+        try
         {
-            Token = token,
-            ExpiresIn = jwtIssuer.TtlSeconds,
-            User = new AuthUserOut
-            {
-                Id = user.Id,
-                Provider = "yandex",
-                DisplayName = user.FullName ?? display ?? $"Пользователь {user.Id}",
-                Login = user.Login,
-            },
-        };
+            var accessToken = await yandex.ExchangeCodeAsync(body.Code, body.RedirectUri, cancellationToken);
+            yandexUser = await yandex.GetProfileAsync(accessToken, cancellationToken);
+        }
+        catch (InvalidOperationException ex)
+        {
+            // A code Yandex does not accept is the caller's failed sign-in, not a server fault.
+            return Unauthorized(new { detail = ex.Message });
+        }
+
+        var userId = YandexIdentity.ToInternalUserId(yandexUser.YandexId);
+
+        var token = jwtIssuer.CreateAccessToken(userId, yandexUser.FirstName, yandexUser.LastName, yandexUser.Login);
+        var out_ = new AuthSessionOut(
+            token,
+            new AuthUserOut(userId, yandexUser.FirstName, yandexUser.LastName, yandexUser.Login, yandexUser.PhotoUrl));
         return Ok(out_);
     }
 
@@ -79,32 +84,27 @@ public sealed class AuthController : ControllerBase
             return BadRequest(new { detail = "user_id is required" });
 
         using var scope = HttpContext.RequestServices.CreateScope();
-        var users = scope.ServiceProvider.GetRequiredService<IUserResolver>();
-        var jwtIssuer = scope.ServiceProvider.GetRequiredService<JwtIssuer>();
+        var users = scope.ServiceProvider.GetRequiredService<ITelegramLinkService>();
+        var jwtIssuer = scope.ServiceProvider.GetRequiredService<JwtTokenService>();
 
-        // Only users who already linked Telegram get a session here; unknown ids get 401.
-        var existing = await users.FindExistingByTelegramIdAsync(body.UserId);
+        // Only users who already linked Telegram get a session here; unknown ids get 401 with the
+        // link that signs them in with Yandex.
+        var existing = await users.FindYandexUserIdAsync(body.UserId, cancellationToken);
         if (existing is null)
         {
-            return Unauthorized(new
-            {
-                detail = "Сначала привяжите Telegram в мини-аппе: вход через Яндекс → «Привязать Telegram».",
-            });
+            var opts = scope.ServiceProvider.GetRequiredService<IOptions<AppOptions>>().Value;
+            return Unauthorized(new TelegramLinkRequiredOut(
+                "Сначала привяжите Telegram в мини-аппе: вход через Яндекс → «Привязать Telegram».",
+                "telegram_link_required",
+                opts.TelegramYandexLoginUrl(await users.CreateOrReuseChallengeTokenAsync(body.UserId, cancellationToken))));
         }
 
-        // When the caller sends no auth date, the current Unix time in seconds is used.
-        var authDate = body.AuthDate ?? DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-        // The session subject is the Telegram id from the body, not the resolved user record.
-        var token = jwtIssuer.EncodeSession(body.UserId, "internal", authDate, body.UserName);
-        return Ok(new AuthSessionOut
-        {
-            Token = token,
-            ExpiresIn = jwtIssuer.TtlSeconds,
-            User = new AuthUserOut
-            {
-                Id = body.UserId, Provider = "internal", DisplayName = body.UserName ?? $"id={body.UserId}",
-            },
-        });
+        // The session subject is the linked Yandex user, so the bot and the web share one account's
+        // data.
+        var token = jwtIssuer.CreateAccessToken(existing.Value, body.FirstName, body.LastName, body.Username);
+        return Ok(new AuthSessionOut(
+            token,
+            new AuthUserOut(existing.Value, body.FirstName, body.LastName, body.Username, null)));
     }
 
     [HttpPost("telegram-link/complete")]

@@ -2,7 +2,7 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using PleasePayMe.Api.Contracts;
 using PleasePayMe.Api.Mapping;
-using PleasePayMe.Application.Services;
+using PleasePayMe.Application.Abstractions;
 
 namespace PleasePayMe.Api.Controllers;
 
@@ -18,16 +18,16 @@ public sealed partial class JobsController : ControllerBase
     public async Task<ActionResult<JobsListOut>> List(CancellationToken ct)
     {
         if (!TryGetUserId(out var userId)) return Unauthorized();
-        var jobs = await HttpContext.RequestServices.GetRequiredService<IUserJobService>()
-            .ListActiveAsync(userId, ct);
-        return Ok(new JobsListOut { Jobs = jobs.Select(ApiMapper.ToOut).ToArray() });
+        var jobs = await HttpContext.RequestServices.GetRequiredService<IJobService>()
+            .ListAsync(userId, ct);
+        return Ok(new JobsListOut(jobs.Select(ApiMapper.ToOut).ToArray()));
     }
 
     [HttpGet("{jobId:long}")]
     public async Task<ActionResult<JobOut>> Get(long jobId, CancellationToken ct)
     {
         if (!TryGetUserId(out var userId)) return Unauthorized();
-        var job = await HttpContext.RequestServices.GetRequiredService<IUserJobService>()
+        var job = await HttpContext.RequestServices.GetRequiredService<IJobService>()
             .GetAsync(userId, jobId, ct);
         // Missing or foreign jobs are expected to surface as domain exceptions, mapped to HTTP by
         // the middleware.
@@ -38,8 +38,8 @@ public sealed partial class JobsController : ControllerBase
     public async Task<ActionResult<JobOut>> Create([FromBody] JobUpsertIn body, CancellationToken ct)
     {
         if (!TryGetUserId(out var userId)) return Unauthorized();
-        var job = await HttpContext.RequestServices.GetRequiredService<IUserJobService>()
-            .CreateAsync(userId, ToDto(body), ct);
+        var job = await HttpContext.RequestServices.GetRequiredService<IJobService>()
+            .CreateAsync(userId, body.Name, body.SalaryAmount, body.PayDays, body.FirstPayPercent, ParseWeekendPolicy(body.WeekendPolicy), body.IsActive, ct);
         // Responds 201 with a Location header pointing at Get for the new job's id.
         return CreatedAtAction(nameof(Get), new { jobId = job.Id }, ApiMapper.ToOut(job));
     }
@@ -51,8 +51,8 @@ public sealed partial class JobsController : ControllerBase
         CancellationToken ct)
     {
         if (!TryGetUserId(out var userId)) return Unauthorized();
-        var job = await HttpContext.RequestServices.GetRequiredService<IUserJobService>()
-            .UpdateAsync(userId, jobId, ToDto(body), ct);
+        var job = await HttpContext.RequestServices.GetRequiredService<IJobService>()
+            .UpdateAsync(userId, jobId, body.Name, body.SalaryAmount, body.PayDays, body.FirstPayPercent, ParseWeekendPolicy(body.WeekendPolicy), body.IsActive, ct);
         return Ok(ApiMapper.ToOut(job));
     }
 
@@ -60,7 +60,7 @@ public sealed partial class JobsController : ControllerBase
     public async Task<IActionResult> Delete(long jobId, CancellationToken ct)
     {
         if (!TryGetUserId(out var userId)) return Unauthorized();
-        await HttpContext.RequestServices.GetRequiredService<IUserJobService>()
+        await HttpContext.RequestServices.GetRequiredService<IJobService>()
             .DeleteAsync(userId, jobId, ct);
         // Answers 204 with no body once the service call returns.
         return NoContent();

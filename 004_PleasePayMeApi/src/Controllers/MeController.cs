@@ -2,6 +2,8 @@ using System.Security.Claims;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using PleasePayMe.Api.Contracts;
+using PleasePayMe.Api.Mapping;
+using PleasePayMe.Application.Abstractions;
 
 namespace PleasePayMe.Api.Controllers;
 
@@ -11,23 +13,25 @@ namespace PleasePayMe.Api.Controllers;
 public sealed partial class MeController : ControllerBase
 {
     /// <summary>
-    /// Returns the caller's identifier as a string without parsing it, so a non-numeric identifier
-    /// still succeeds here while every other action would fail in RequireUserId.
+    /// Returns the caller as the token describes it: the user_id claim and the name claims
+    /// JwtTokenService writes.
     /// </summary>
     [HttpGet]
     public ActionResult<AuthUserOut> Me()
     {
-        // The mapped NameIdentifier claim is tried first and the raw "sub" claim is the fallback,
-        // so either token handler mapping yields the same identifier.
-        var sub = User.FindFirstValue(ClaimTypes.NameIdentifier)
-                  ?? User.FindFirstValue("sub");
+        var sub = User.FindFirstValue("user_id");
 
-        // An authenticated principal without either claim is answered with 401 rather than an
-        // empty identifier.
+        // An authenticated principal without the claim is answered with 401 rather than an empty
+        // identifier.
         if (string.IsNullOrWhiteSpace(sub))
             return Unauthorized();
 
-        return Ok(new AuthUserOut(sub));
+        return Ok(new AuthUserOut(
+            long.Parse(sub),
+            User.FindFirstValue(ClaimTypes.Name),
+            User.FindFirstValue("last_name"),
+            User.FindFirstValue("username"),
+            null));
     }
 
     // --- helpers ---
@@ -36,8 +40,7 @@ public sealed partial class MeController : ControllerBase
     {
         // Same claim lookup as Me, kept in step so the identifier shown to the client matches the
         // one used for data access.
-        var sub = User.FindFirstValue(ClaimTypes.NameIdentifier)
-                  ?? User.FindFirstValue("sub");
+        var sub = User.FindFirstValue("user_id");
 
         // This throws instead of returning 401, so a missing claim surfaces through the exception
         // pipeline rather than as an action result.
@@ -57,10 +60,10 @@ public sealed partial class MeController : ControllerBase
         var userId = RequireUserId();
         // The service is resolved per action from the request scope instead of through constructor
         // injection, so each call gets the scoped instance for this request.
-        var app = HttpContext.RequestServices.GetRequiredService<PleasePayMe.Application.Abstractions.IPleasePayMeApp>();
-        var res = await app.ListBudgetsAsync(ActorUserId: userId, ct: ct);
+        var app = HttpContext.RequestServices.GetRequiredService<IBudgetService>();
+        var res = await app.ListUserStatusesAsync(userId, ct);
 
-        return Ok(new BudgetsListOut(res.Items.Select(MapBudgetStatus).ToList()));
+        return Ok(new BudgetsListOut(res.Select(ApiMapper.ToOut).ToList()));
     }
 
     /// <summary>
@@ -71,63 +74,63 @@ public sealed partial class MeController : ControllerBase
     public async Task<ActionResult<BudgetStatusOut>> CreateBudget([FromBody] BudgetCreateIn body, CancellationToken ct)
     {
         var userId = RequireUserId();
-        var app = HttpContext.RequestServices.GetRequiredService<PleasePayMe.Application.Abstractions.IPleasePayMeApp>();
+        var app = HttpContext.RequestServices.GetRequiredService<IBudgetService>();
 
         var res = await app.CreateBudgetAsync(
-            ActorUserId: userId,
-            Name: body.Name,
-            TotalAmount: body.TotalAmount,
-            StartDate: body.StartDate,
-            EndDate: body.EndDate,
-            Currency: body.Currency,
+            userId,
+            totalAmount: body.TotalAmount,
+            endDate: body.EndDate,
+            name: body.Name ?? "",
+            isActive: body.IsActive,
+            select: body.Select,
+            startDate: body.StartDate,
             ct: ct);
 
-        return Ok(MapBudgetStatus(res));
+        return Ok(ApiMapper.ToOut(res));
     }
 
     /// <summary>
-    /// The route id and the token's user id overwrite whatever the client could claim, so the body
-    /// cannot retarget another budget or owner.
+    /// The route id and the token's user id are used, never the body's, so the body cannot retarget
+    /// another budget or owner.
     /// </summary>
     [HttpPut("budgets/{budgetId:long}")]
     public async Task<ActionResult<BudgetStatusOut>> UpdateBudget(long budgetId, [FromBody] BudgetUpdateIn body, CancellationToken ct)
     {
         var userId = RequireUserId();
-        var app = HttpContext.RequestServices.GetRequiredService<PleasePayMe.Application.Abstractions.IPleasePayMeApp>();
+        var app = HttpContext.RequestServices.GetRequiredService<IBudgetService>();
 
-        var b = new PleasePayMe.Domain.Budget(
-            Id: budgetId,
-            UserId: userId,
-            Name: body.Name,
-            TotalAmount: body.TotalAmount,
-            StartDate: body.StartDate,
-            EndDate: body.EndDate,
-            Currency: body.Currency,
-            IsActive: body.IsActive
-        );
-
-        // The caller id is passed beside the budget as well, so the command can check ownership on
-        // its own.
-        var res = await app.ApplyAsync(new PleasePayMe.Application.Commands.UpdateBudgetCommand(b, userId), ct);
-        return Ok(MapBudgetStatus(res));
+        // The service looks the budget up by id and owner, so another user's id is not found.
+        var res = await app.UpdateBudgetAsync(
+            userId,
+            budgetId,
+            name: body.Name,
+            totalAmount: body.TotalAmount,
+            endDate: body.EndDate,
+            startDate: body.StartDate,
+            resetExpenses: body.ResetExpenses,
+            ct: ct);
+        return Ok(ApiMapper.ToOut(res));
     }
 
     [HttpPatch("budgets/{budgetId:long}/active")]
     public async Task<ActionResult<BudgetStatusOut>> SetActive(long budgetId, [FromBody] BudgetActiveIn body, CancellationToken ct)
     {
         var userId = RequireUserId();
-        var app = HttpContext.RequestServices.GetRequiredService<PleasePayMe.Application.Abstractions.IPleasePayMeApp>();
-        var res = await app.SetBudgetActiveAsync(ActorUserId: userId, BudgetId: budgetId, IsActive: body.IsActive, ct: ct);
-        return Ok(MapBudgetStatus(res));
+        var app = HttpContext.RequestServices.GetRequiredService<IBudgetService>();
+        var res = await app.SetBudgetActiveAsync(userId, budgetId, body.IsActive, ct);
+        return Ok(ApiMapper.ToOut(res));
     }
 
     /// <summary>
-    /// Always answers 501 and never touches storage, whatever the id.
+    /// Deletes the budget with its expenses and answers 204.
     /// </summary>
     [HttpDelete("budgets/{budgetId:long}")]
-    public Task<IActionResult> DeleteBudget(long budgetId, CancellationToken ct)
+    public async Task<IActionResult> DeleteBudget(long budgetId, CancellationToken ct)
     {
-        return Task.FromResult<IActionResult>(StatusCode(501, new { message = "Not implemented" }));
+        var userId = RequireUserId();
+        var app = HttpContext.RequestServices.GetRequiredService<IBudgetService>();
+        await app.DeleteBudgetAsync(userId, budgetId, ct);
+        return NoContent();
     }
 
     // --- selected/current budget (MVP) ---
@@ -136,9 +139,9 @@ public sealed partial class MeController : ControllerBase
     public async Task<ActionResult<BudgetStatusOut>> Select(long budgetId, CancellationToken ct)
     {
         var userId = RequireUserId();
-        var app = HttpContext.RequestServices.GetRequiredService<PleasePayMe.Application.Abstractions.IPleasePayMeApp>();
-        var res = await app.SetSelectedBudgetAsync(ActorUserId: userId, BudgetId: budgetId, ct: ct);
-        return Ok(MapBudgetStatus(res));
+        var app = HttpContext.RequestServices.GetRequiredService<IBudgetService>();
+        var res = await app.SelectBudgetAsync(userId, budgetId, ct);
+        return Ok(ApiMapper.ToOut(res));
     }
 
     /// <summary>
@@ -148,13 +151,13 @@ public sealed partial class MeController : ControllerBase
     public async Task<ActionResult<BudgetStatusOut>> GetBudget([FromQuery(Name="budget_id")] long? budgetId, CancellationToken ct)
     {
         var userId = RequireUserId();
-        var app = HttpContext.RequestServices.GetRequiredService<PleasePayMe.Application.Abstractions.IPleasePayMeApp>();
-        var res = await app.GetBudgetAsync(ActorUserId: userId, BudgetId: budgetId, ct: ct);
+        var app = HttpContext.RequestServices.GetRequiredService<IBudgetService>();
+        var res = await app.GetStatusAsync(userId, budgetId, ct);
 
         if (res is null)
             return NotFound();
 
-        return Ok(MapBudgetStatus(res));
+        return Ok(ApiMapper.ToOut(res));
     }
 
     /// <summary>
@@ -165,21 +168,18 @@ public sealed partial class MeController : ControllerBase
     public async Task<ActionResult<BudgetStatusOut>> UpsertBudget([FromBody] BudgetUpsertIn body, CancellationToken ct)
     {
         var userId = RequireUserId();
-        var app = HttpContext.RequestServices.GetRequiredService<PleasePayMe.Application.Abstractions.IPleasePayMeApp>();
+        var app = HttpContext.RequestServices.GetRequiredService<IBudgetService>();
 
-        var b = new PleasePayMe.Domain.Budget(
-            Id: body.Id,
-            UserId: userId,
-            Name: body.Name,
-            TotalAmount: body.TotalAmount,
-            StartDate: body.StartDate,
-            EndDate: body.EndDate,
-            Currency: body.Currency,
-            IsActive: body.IsActive
-        );
-
-        var res = await app.ApplyAsync(new PleasePayMe.Application.Commands.UpsertBudgetCommand(b, userId), ct);
-        return Ok(MapBudgetStatus(res));
+        var res = await app.UpsertBudgetAsync(
+            userId,
+            body.TotalAmount,
+            body.EndDate,
+            body.ResetExpenses,
+            name: body.Name,
+            budgetId: body.BudgetId,
+            startDate: body.StartDate,
+            ct: ct);
+        return Ok(ApiMapper.ToOut(res));
     }
 
     // --- expenses ---
@@ -194,10 +194,14 @@ public sealed partial class MeController : ControllerBase
         CancellationToken ct = default)
     {
         var userId = RequireUserId();
-        var app = HttpContext.RequestServices.GetRequiredService<PleasePayMe.Application.Abstractions.IPleasePayMeApp>();
+        var app = HttpContext.RequestServices.GetRequiredService<IBudgetService>();
         // Page, size, day filter and the all flag go through unvalidated; ranges are left to the
         // application layer.
-        var res = await app.ListExpensesAsync(ActorUserId: userId, page: page, pageSize: pageSize, spentAt: spentAt, budgetId: budgetId, all: all, ct: ct);
+        var res = all
+            ? await app.GetAllExpensesPageAsync(userId, page, pageSize, spentAt, ct)
+            : spentAt.HasValue
+                ? await app.GetExpensesOnDatePageAsync(userId, spentAt.Value, page, pageSize, budgetId, ct)
+                : await app.GetPeriodExpensesPageAsync(userId, page, pageSize, budgetId, ct);
 
         return Ok(new ExpensesPageOut(
             Page: res.Page,
@@ -222,41 +226,46 @@ public sealed partial class MeController : ControllerBase
         CancellationToken ct = default)
     {
         var userId = RequireUserId();
-        var app = HttpContext.RequestServices.GetRequiredService<PleasePayMe.Application.Abstractions.IPleasePayMeApp>();
-        var res = await app.ListExpensesRangeAsync(ActorUserId: userId, from: from, to: to, budgetId: budgetId, ct: ct);
+        var app = HttpContext.RequestServices.GetRequiredService<IBudgetService>();
+        var res = await app.GetExpensesInRangeAsync(userId, from, to, budgetId, ct);
 
         return Ok(new ExpensesRangeOut(res.Items.Select(x => new ExpenseOut(x.Id, x.BudgetId, x.Amount, x.Note, x.SpentAt)).ToList()));
     }
 
     /// <summary>
-    /// No budget id is sent, so the application layer picks the target budget; the reply is that
+    /// Without a budget id the application layer picks the target budget; the reply is that
     /// budget's updated status, not the new expense.
     /// </summary>
     [HttpPost("expenses")]
     public async Task<ActionResult<BudgetStatusOut>> CreateExpense([FromBody] ExpenseCreateIn body, CancellationToken ct)
     {
         var userId = RequireUserId();
-        var app = HttpContext.RequestServices.GetRequiredService<PleasePayMe.Application.Abstractions.IPleasePayMeApp>();
+        var app = HttpContext.RequestServices.GetRequiredService<IBudgetService>();
 
         var res = await app.AddExpenseAsync(
-            ActorUserId: userId,
-            Amount: body.Amount,
-            Note: body.Note,
-            SpentAt: body.SpentAt,
+            userId,
+            amount: body.Amount,
+            note: body.Note,
+            spentAt: body.SpentAt,
+            budgetId: body.BudgetId,
             ct: ct);
 
-        return Ok(MapBudgetStatus(res));
+        return Ok(ApiMapper.ToOut(res));
     }
 
     /// <summary>
-    /// The flag in the reply comes straight from the application call.
+    /// The removed amount and the status come straight from the application call; 404 when there
+    /// is nothing to undo.
     /// </summary>
     [HttpDelete("expenses/last")]
     public async Task<ActionResult<UndoExpenseOut>> UndoLast([FromQuery(Name = "budget_id")] long? budgetId, CancellationToken ct)
     {
         var userId = RequireUserId();
-        var app = HttpContext.RequestServices.GetRequiredService<PleasePayMe.Application.Abstractions.IPleasePayMeApp>();
-        var deleted = await app.UndoDeleteLastExpenseAsync(ActorUserId: userId, budgetId: budgetId, ct: ct);
-        return Ok(new UndoExpenseOut(deleted));
+        var app = HttpContext.RequestServices.GetRequiredService<IBudgetService>();
+        var deleted = await app.UndoLastExpenseAsync(userId, budgetId, ct);
+        if (deleted is null)
+            return NotFound();
+
+        return Ok(new UndoExpenseOut(deleted.Value.RemovedAmount, ApiMapper.ToOut(deleted.Value.Status)));
     }
 }

@@ -6,39 +6,35 @@ namespace PleasePayMe.Api.Mapping;
 public static partial class ApiMapper
 {
     /// <summary>
-    /// Starts from the budget mapping, then overlays the status totals and recent expenses.
+    /// Starts from the budget mapping, then carries the status figures over field for field.
     /// </summary>
-    public static BudgetStatusOut ToOut(BudgetStatusDto status)
-    {
-        var dto = ToOut(status.Budget);
-        dto.SpentToday = status.SpentToday;
-        dto.SpentMonth = status.SpentMonth;
-        dto.RemainingToday = status.RemainingToday;
-        // Each collection is materialised with ToArray, so the output holds no lazy query over the
-        // source.
-        dto.RecentExpenses = status.RecentExpenses.Select(ToOut).ToArray();
-        return dto;
-    }
+    public static BudgetStatusOut ToOut(BudgetStatusDto status) => new(
+        ToOut(status.Budget),
+        status.Today,
+        status.DaysLeft,
+        status.TotalSpent,
+        status.Remaining,
+        status.DailyLimit,
+        status.SpentToday,
+        status.RemainingToday,
+        status.IsOverDaily,
+        status.IsOverBudget,
+        status.IsExpired,
+        status.Selected);
 
-    public static ExpensesRangeOut ToOut(ExpensesRangeDto range) => new()
-    {
-        From = range.From,
-        To = range.To,
-        Total = range.Total,
-        Expenses = range.Expenses.Select(ToOut).ToArray(),
-    };
+    // Each collection is materialised with ToArray, so the output holds no lazy query over the
+    // source.
+    public static ExpensesRangeOut ToOut(ExpensesRangeDto range) => new(range.Items.Select(ToOut).ToArray());
 
-    public static ExpensesPageOut ToOut(ExpensesPageDto page) => new()
-    {
-        Mode = page.Mode,
-        From = page.From,
-        To = page.To,
-        OnDate = page.OnDate,
-        Page = page.Page,
-        PageSize = page.PageSize,
-        TotalCount = page.TotalCount,
-        TotalPages = page.TotalPages,
-        Total = page.Total,
-        Expenses = page.Expenses.Select(ToOut).ToArray(),
-    };
+    /// <summary>
+    /// BudgetId is the budget the page was drawn from; null when it spans every budget or none.
+    /// </summary>
+    public static ExpensesPageOut ToOut(ExpensesPageDto page) => new(
+        page.Page,
+        page.TotalPages,
+        page.TotalCount,
+        page.TotalSum,
+        page.PageSize,
+        page.Budget?.Id,
+        page.Items.Select(ToOut).ToArray());
 }

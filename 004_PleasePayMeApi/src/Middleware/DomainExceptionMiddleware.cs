@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using PleasePayMe.Application.Exceptions;
+using PleasePayMe.Domain;
 
 namespace PleasePayMe.Api.Middleware;
 
@@ -16,7 +17,7 @@ public sealed class DomainExceptionMiddleware(RequestDelegate next)
         {
             await next(context);
         }
-        catch (GlassesExpenseBotException ex)
+        catch (DomainException ex)
         {
             // Matched by type name, not by type, so only exact class names map; any other name
             // gets 400.

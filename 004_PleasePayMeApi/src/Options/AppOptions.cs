@@ -16,6 +16,12 @@ public sealed class AppOptions
     public string YandexRedirectUris { get; set; } = "";
     public string PublicWebOrigin { get; set; } = "";
 
+    /// <summary>Yandex's OAuth host (authorize, token).</summary>
+    public string YandexOAuthBaseUrl { get; set; } = "https://oauth.yandex.ru";
+
+    /// <summary>Yandex's profile host (info).</summary>
+    public string YandexLoginBaseUrl { get; set; } = "https://login.yandex.ru";
+
     /// <summary>
     /// Joined with newlines and trimmed, so with all three empty the result is empty.
     /// </summary>

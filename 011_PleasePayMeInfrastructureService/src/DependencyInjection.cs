@@ -2,17 +2,14 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using PleasePayMe.Application.Abstractions;
-using PleasePayMe.Application.Users;
-using PleasePayMe.Infrastructure.Persistence;
-using PleasePayMe.Infrastructure.Persistence.Repositories;
+using PleasePayMe.Infrastructure.Data;
 using PleasePayMe.Infrastructure.Services;
-using PleasePayMe.Infrastructure.Users;
 
 namespace PleasePayMe.Infrastructure;
 
 /// <summary>
-/// Registers the persistence layer and the services built on it; the caller provides configuration,
-/// but nothing here reads it.
+/// Registers the persistence layer and the services built on it; the database is PostgreSQL at the
+/// configuration's ConnectionStrings:Default.
 /// </summary>
 public static class DependencyInjection
 {
@@ -20,12 +17,11 @@ public static class DependencyInjection
     {
         // Every service below takes this context, so all of them share one context and one change
         // tracker per scope.
-        services.AddDbContext<ApplicationDbContext>();
+        services.AddDbContext<AppDbContext>(o => o.UseNpgsql(configuration.GetConnectionString("Default")));
 
-        services.AddScoped<IUserRepository, UserRepository>();
         services.AddScoped<IBudgetService, BudgetService>();
         services.AddScoped<IJobService, JobService>();
-        services.AddScoped<IUnitOfWork, EfUnitOfWork>();
+        services.AddScoped<ITelegramLinkService, TelegramLinkService>();
         return services;
     }
 }
