@@ -44,6 +44,8 @@ public sealed class PayScheduleTests
 
         Assert.Equal([friday, friday], new[] { saturday, sunday }.Select(d => PaySchedule.AdjustForWeekend(d, WeekendPayPolicy.Before)));
         Assert.Equal([monday, monday], new[] { saturday, sunday }.Select(d => PaySchedule.AdjustForWeekend(d, Next)));
+        var preceding = new WeekendPayPolicy("pay_day_to_preceding,advance_business_day");
+        Assert.Equal([friday, friday], new[] { saturday, sunday }.Select(d => PaySchedule.AdjustForWeekend(d, preceding)));
         Assert.Equal(friday, PaySchedule.AdjustForWeekend(friday, Next));
     }
 

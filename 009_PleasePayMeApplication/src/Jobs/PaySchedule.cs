@@ -33,8 +33,8 @@ public static class PaySchedule
     public static DateOnly AdjustForWeekend(DateOnly date, WeekendPayPolicy policy) =>
         date.DayOfWeek switch
         {
-            DayOfWeek.Saturday => policy == WeekendPayPolicy.Before ? date.AddDays(-1) : date.AddDays(2),
-            DayOfWeek.Sunday => policy == WeekendPayPolicy.Before ? date.AddDays(-2) : date.AddDays(1),
+            DayOfWeek.Saturday => policy.Value.EndsWith(WeekendPayPolicy.Before.Value, StringComparison.Ordinal) ? date.AddDays(-1) : date.AddDays(2),
+            DayOfWeek.Sunday => policy.Value.EndsWith(WeekendPayPolicy.Before.Value, StringComparison.Ordinal) ? date.AddDays(-2) : date.AddDays(1),
             _ => date,
         };
 
