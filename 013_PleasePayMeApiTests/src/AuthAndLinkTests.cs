@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using PleasePayMe.Api.Auth;
@@ -174,11 +175,13 @@ public sealed class AuthAndLinkTests(ApiFactory factory) : IClassFixture<ApiFact
         var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         var good = Signed(new() { ["id"] = 42L, ["first_name"] = "Ann", ["auth_date"] = now }, botToken);
         var old = Signed(new() { ["id"] = 42L, ["auth_date"] = now - 600 }, botToken);
+        var oldAsText = Signed(new() { ["id"] = 42L, ["auth_date"] = JsonSerializer.SerializeToElement($"{now - 600}") }, botToken);
         var tampered = new Dictionary<string, object?>(good) { ["first_name"] = "Eve" };
 
         Assert.Equal("Ann", TelegramLoginVerifier.Verify(good, botToken, 300)["first_name"]);
         Assert.Equal("Telegram login hash mismatch.", Assert.Throws<InvalidOperationException>(() => TelegramLoginVerifier.Verify(tampered, botToken, 300)).Message);
         Assert.Equal("Telegram login data is expired.", Assert.Throws<InvalidOperationException>(() => TelegramLoginVerifier.Verify(old, botToken, 300)).Message);
+        Assert.Equal("Telegram login data is expired.", Assert.Throws<InvalidOperationException>(() => TelegramLoginVerifier.Verify(oldAsText, botToken, 300)).Message);
     }
 
     /// <summary>Signs a payload as Telegram's login widget does.</summary>

@@ -91,12 +91,14 @@ public static class TelegramLoginVerifier
         }
 
         // The age check runs only after the hash matches, and is skipped when auth_date is absent
-        // or not an integer.
+        // or not an integer, whether sent as a number or as a string.
         if (payload.TryGetValue("auth_date", out var authRaw))
         {
             long? authDate = authRaw switch
             {
                 System.Text.Json.JsonElement { ValueKind: System.Text.Json.JsonValueKind.Number } authEl when authEl.TryGetInt64(out var n) => n,
+                System.Text.Json.JsonElement { ValueKind: System.Text.Json.JsonValueKind.String } authText when long.TryParse(authText.GetString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var t) => t,
+                string text when long.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out var t) => t,
                 long l => l,
                 int i => i,
                 _ => null

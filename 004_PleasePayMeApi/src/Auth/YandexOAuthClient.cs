@@ -30,7 +30,7 @@ public sealed class YandexOAuthClient(
             throw new InvalidOperationException("Yandex OAuth env is not configured.");
         }
 
-        var response = await httpClient.PostAsync(
+        using var response = await httpClient.PostAsync(
             $"{cfg.YandexOAuthBaseUrl.TrimEnd('/')}/token",
             new FormUrlEncodedContent(new Dictionary<string, string>(StringComparer.Ordinal)
             {
@@ -62,7 +62,7 @@ public sealed class YandexOAuthClient(
     {
         using var request = new HttpRequestMessage(HttpMethod.Get, $"{options.Value.YandexLoginBaseUrl.TrimEnd('/')}/info?format=json");
         request.Headers.TryAddWithoutValidation("Authorization", $"OAuth {accessToken}");
-        var response = await httpClient.SendAsync(request, cancellationToken);
+        using var response = await httpClient.SendAsync(request, cancellationToken);
         var body = await response.Content.ReadFromJsonAsync<YandexProfileResponse>(cancellationToken: cancellationToken)
                    ?? throw new InvalidOperationException("Yandex profile endpoint returned empty response.");
         // An id that is missing or not numeric becomes 0, so callers should treat 0 as unknown.
