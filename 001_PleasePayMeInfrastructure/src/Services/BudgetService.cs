@@ -97,9 +97,9 @@ public sealed partial class BudgetService : IBudgetService
         // A blank or whitespace name leaves the current name unchanged.
         if (!string.IsNullOrWhiteSpace(name)) budget.Name = name.Trim();
         if (totalAmount is not null) { budget.TotalAmount = totalAmount.Value; shouldReset = true; }
-        // This check compares against the stored start, before any new start date below is
-        // applied.
-        if (endDate is not null) { if (endDate.Value <= budget.StartDate) throw new InvalidOperationException("End date must be after start date."); budget.EndDate = endDate.Value; shouldReset = true; }
+        // This check compares against the new start date when one is given, otherwise the stored
+        // start.
+        if (endDate is not null) { if (endDate.Value <= (startDate ?? budget.StartDate)) throw new InvalidOperationException("End date must be after start date."); budget.EndDate = endDate.Value; shouldReset = true; }
         if (startDate is not null)
         {
             var today = DateOnly.FromDateTime(DateTime.UtcNow);
@@ -114,8 +114,8 @@ public sealed partial class BudgetService : IBudgetService
 
         if (shouldReset)
         {
-            // Removal is keyed by user and current time only, not by this budget's id.
-            await _budgets.RemoveExpensesAfterAsync(userId, DateTime.UtcNow, ct);
+            // Removal is keyed by user, current time and this budget's id.
+            await _budgets.RemoveExpensesAfterAsync(userId, DateTime.UtcNow, budget.Id, ct);
         }
 
         await _budgets.UpdateAsync(budget, ct);
@@ -184,13 +184,6 @@ public sealed partial class BudgetService : IBudgetService
 
         Budget? budget = budgetId is null ? null : await _budgets.GetAsync(userId, budgetId.Value, ct);
 
-        // Runs before the budget is created or updated, so it applies even if a later date check
-        // throws.
-        if (resetExpenses)
-        {
-            await _budgets.RemoveExpensesAfterAsync(userId, DateTime.UtcNow, ct);
-        }
-
         if (budget is null)
         {
             var today = DateOnly.FromDateTime(DateTime.UtcNow);
@@ -202,14 +195,20 @@ public sealed partial class BudgetService : IBudgetService
         else
         {
             var today = DateOnly.FromDateTime(DateTime.UtcNow);
-            // Checks against the old start date, yet the start is then reset to today below.
-            if (endDate <= budget.StartDate)
+            // Checks against today, the start date it is reset to below.
+            if (endDate <= today)
                 throw new InvalidOperationException("End date must be after start date.");
             budget.TotalAmount = totalAmount;
             budget.StartDate = today;
             budget.EndDate = endDate;
             budget.Name = string.IsNullOrWhiteSpace(name) ? budget.Name : name.Trim();
             await _budgets.UpdateAsync(budget, ct);
+        }
+
+        // Runs after the date checks, so a rejected upsert removes nothing.
+        if (resetExpenses)
+        {
+            await _budgets.RemoveExpensesAfterAsync(userId, DateTime.UtcNow, budget.Id, ct);
         }
 
         return await BuildStatusAsync(budget, ct);
@@ -221,10 +220,9 @@ public sealed partial class BudgetService : IBudgetService
         var budget = await ResolveBudgetAsync(userId, budgetId, requireActive: true, ct);
         if (budget is null) return null;
         var today = DateOnly.FromDateTime(DateTime.UtcNow);
-        // Outside the budget period today, the expense is silently skipped and the unchanged
-        // status is returned.
+        // Outside the budget period today, the expense is rejected.
         if (today < budget.StartDate || today > budget.EndDate)
-            return await BuildStatusAsync(budget, ct);
+            throw new InvalidOperationException("Budget period does not include today.");
 
         var spent = spentAt ?? today;
         // Spent date must lie within the budget range and not after today in UTC.
