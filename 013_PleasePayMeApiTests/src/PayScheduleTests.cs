@@ -64,5 +64,7 @@ public sealed class PayScheduleTests
             pays);
         // Moved back before the start, the 10th of January is dropped.
         Assert.Equal(new DateOnly(2027, 1, 25), PaySchedule.NextPays([10, 25], 1000m, 40m, WeekendPayPolicy.Before, new DateOnly(2027, 1, 10), 1)[0].Date);
+        // The 31st of January, a Sunday, is paid on Monday the 1st of February.
+        Assert.Equal(new DateOnly(2027, 2, 1), PaySchedule.NextPays([31], 1000m, 100m, Next, new DateOnly(2027, 2, 1), 1)[0].Date);
     }
 }

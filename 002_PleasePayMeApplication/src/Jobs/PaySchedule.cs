@@ -111,10 +111,10 @@ public static class PaySchedule
         // (ascending, one or two entries).
         var effectivePercents = BuildPayDayPercents(payDays, firstPayPercent);
         var results = new List<(DateOnly, int, decimal, decimal)>(count);
-        // Scanning starts in the month of from; dates on or before from are skipped, so the first
-        // month may yield nothing.
-        var year = from.Year;
-        var month = from.Month;
+        // Scanning starts in the month before from, whose late pay days can shift forward past
+        // from; dates on or before from are skipped, so the first months may yield nothing.
+        var year = from.AddMonths(-1).Year;
+        var month = from.AddMonths(-1).Month;
 
         // With an empty payDays the inner loop adds nothing and this loop never ends;
         // NormalizePayDays prevents that.

@@ -62,7 +62,8 @@ public static class PaySchedule
         var secondPercent = days.Length == 1 ? 0m : 100m - firstPercent;
 
         var list = new List<(DateOnly Date, int NominalDay, decimal Percent, decimal Amount)>(count);
-        var monthCursor = new DateOnly(from.Year, from.Month, 1);
+        // The month before from is scanned too, since its late pay days can shift forward past from.
+        var monthCursor = new DateOnly(from.Year, from.Month, 1).AddMonths(-1);
 
         // The guard caps the scan at 48 months, so a huge count returns fewer entries instead of
         // looping without end.
