@@ -71,9 +71,9 @@ public sealed class BudgetService(ApplicationDbContext db) : IBudgetService
 
         if (endDate is { } end)
         {
-            // The end date is checked against the stored start date, before any new start is
-            // applied. A request that moves both dates is therefore checked against the old start.
-            if (end <= budget.StartDate)
+            // The end date is checked against the new start date when one is given, otherwise the
+            // stored start, so a request that moves both dates is checked against the new start.
+            if (end <= (startDate ?? budget.StartDate))
                 throw new ArgumentException("Дата окончания должна быть позже даты начала.");
             budget.EndDate = end;
         }
@@ -103,10 +103,10 @@ public sealed class BudgetService(ApplicationDbContext db) : IBudgetService
                      ?? throw new KeyNotFoundException("Бюджет не найден.");
         budget.Status = isActive ? BudgetStatus.Active : BudgetStatus.Inactive;
         var selectedId = await GetSelectedBudgetIdAsync(userId, ct);
-        // On activation the current selection is saved again, and on deactivation the selection is
-        // cleared. In both cases the status change is saved by the SaveChangesAsync inside this
-        // call.
-        await SetSelectedAsync(userId, isActive ? selectedId : null, ct);
+        // On activation, or on deactivation of another budget, the current selection is saved
+        // again; deactivating the selected budget clears it. In both cases the status change is
+        // saved by the SaveChangesAsync inside this call.
+        await SetSelectedAsync(userId, isActive || selectedId != budgetId ? selectedId : null, ct);
         var updated = await ResolveBudgetAsync(userId, budget.Id, requireActive: false, ct)
                       ?? throw new KeyNotFoundException("Бюджет не найден.");
         updated = await BudgetLifecycleProcessor.ProcessOneAsync(db, updated, ct);
