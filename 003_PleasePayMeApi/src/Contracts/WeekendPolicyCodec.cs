@@ -5,11 +5,11 @@ namespace PleasePayMe.Api.Contracts;
 public static class WeekendPolicyCodec
 {
     /// <summary>
-    /// Trims and ignores case, so " nextbusinessday " style input matches; unknown names throw
-    /// ArgumentException naming the raw value.
+    /// Trims and ignores case, so " nextbusinessday " style input matches; unknown names, and
+    /// numbers that name no member, throw ArgumentException naming the raw value.
     /// </summary>
     public static WeekendPayPolicy Parse(string raw) =>
-        Enum.TryParse<WeekendPayPolicy>(raw.Trim(), ignoreCase: true, out var p)
+        Enum.TryParse<WeekendPayPolicy>(raw.Trim(), ignoreCase: true, out var p) && Enum.IsDefined(p)
             ? p
             : throw new ArgumentException($"Unknown weekendPolicy: {raw}", nameof(raw));
 

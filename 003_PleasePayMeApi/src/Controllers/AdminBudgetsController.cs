@@ -22,10 +22,10 @@ public sealed class AdminBudgetsController : ControllerBase
     public async Task<ActionResult<BudgetsListOut>> List(CancellationToken ct)
     {
         var list = await GetBudgetsListHandler.Handle(ct);
-        var items = new BudgetsListItemOut[list.Count];
+        var items = new BudgetStatusOut[list.Count];
         for (var i = 0; i < list.Count; i++)
         {
-            items[i] = BudgetsListItemOut.From(list[i]);
+            items[i] = ApiMapper.ToOut(list[i]);
         }
         return Ok(new BudgetsListOut(items));
     }
