@@ -53,9 +53,9 @@ public static class PaySchedule
         // 100%.
         var share = NormalizeFirstPayPercent(days.Count, firstPayPercent);
         var nominal = new List<(DateOnly date, int scheduledDay)>();
-        // One spare nominal date covers the first one falling before from; the 13-month cap stops
-        // the loop if count is too large to fill.
-        for (var offset = 0; nominal.Count < count + 1 && offset < 13; offset++)
+        // One spare month of nominal dates covers the pay days falling before from; the 13-month
+        // cap stops the loop if count is too large to fill.
+        for (var offset = 0; nominal.Count < count + days.Count && offset < 13; offset++)
         {
             // Day 15 keeps AddMonths from clamping a late start day, so only the year and month
             // carry forward.
