@@ -21,4 +21,4 @@ dotnet run --no-build --project stubs/YandexOAuth -- --urls http://127.0.0.1:505
   --ClientId "$App__YandexClientId" --ClientSecret "$App__YandexClientSecret" &
 stub=$!
 trap 'kill $stub 2>/dev/null' EXIT
-dotnet run --no-build --project 004_PleasePayMeApi/src -- --urls http://127.0.0.1:5080
+dotnet run --no-build --project src/PleasePayMe.Api -- --urls http://127.0.0.1:5080
