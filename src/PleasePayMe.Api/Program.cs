@@ -20,7 +20,7 @@ builder.Services.AddPleasePayApi(builder.Configuration);
 
 builder.Services.AddControllers().AddJsonOptions(static o =>
 {
-    PleasePayMe.Infrastructure.Db.PleasePayJson.ConfigureJsonSerializerOptions(o.JsonSerializerOptions);
+    PleasePayJson.ConfigureJsonSerializerOptions(o.JsonSerializerOptions);
 });
 builder.Services.AddRazorPages();
 builder.Services.AddScoped<JwtTokenService>();

@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.Json;
 
 namespace PleasePayMe.Api.Auth;
 
@@ -32,7 +33,7 @@ public static class TelegramLoginVerifier
         var hashValue = hashRaw switch
         {
             string s => s,
-            System.Text.Json.JsonElement { ValueKind: System.Text.Json.JsonValueKind.String } hashEl => hashEl.GetString(),
+            JsonElement { ValueKind: JsonValueKind.String } hashEl => hashEl.GetString(),
             _ => null
         };
         if (hashValue is null)
@@ -52,13 +53,13 @@ public static class TelegramLoginVerifier
             // and booleans become lowercase "true"/"false".
             string? value = raw switch
             {
-                System.Text.Json.JsonElement el => el.ValueKind switch
+                JsonElement el => el.ValueKind switch
                 {
-                    System.Text.Json.JsonValueKind.Object or System.Text.Json.JsonValueKind.Array => null,
-                    System.Text.Json.JsonValueKind.String => el.GetString() ?? string.Empty,
-                    System.Text.Json.JsonValueKind.Number => el.ToString(),
-                    System.Text.Json.JsonValueKind.True => "true",
-                    System.Text.Json.JsonValueKind.False => "false",
+                    JsonValueKind.Object or JsonValueKind.Array => null,
+                    JsonValueKind.String => el.GetString() ?? string.Empty,
+                    JsonValueKind.Number => el.ToString(),
+                    JsonValueKind.True => "true",
+                    JsonValueKind.False => "false",
                     _ => ""
                 },
                 null => "",
@@ -96,8 +97,8 @@ public static class TelegramLoginVerifier
         {
             long? authDate = authRaw switch
             {
-                System.Text.Json.JsonElement { ValueKind: System.Text.Json.JsonValueKind.Number } authEl when authEl.TryGetInt64(out var n) => n,
-                System.Text.Json.JsonElement { ValueKind: System.Text.Json.JsonValueKind.String } authText when long.TryParse(authText.GetString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var t) => t,
+                JsonElement { ValueKind: JsonValueKind.Number } authEl when authEl.TryGetInt64(out var n) => n,
+                JsonElement { ValueKind: JsonValueKind.String } authText when long.TryParse(authText.GetString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var t) => t,
                 string text when long.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out var t) => t,
                 long l => l,
                 int i => i,
@@ -116,7 +117,7 @@ public static class TelegramLoginVerifier
         var dict = new Dictionary<string, object?>(StringComparer.Ordinal);
         foreach (var (key, raw) in payload)
         {
-            if (raw is not System.Text.Json.JsonElement el)
+            if (raw is not JsonElement el)
             {
                 dict[key] = raw;
                 continue;
@@ -124,10 +125,10 @@ public static class TelegramLoginVerifier
 
             dict[key] = el.ValueKind switch
             {
-                System.Text.Json.JsonValueKind.String => el.GetString(),
-                System.Text.Json.JsonValueKind.Number => el.GetInt64(),
-                System.Text.Json.JsonValueKind.True => true,
-                System.Text.Json.JsonValueKind.False => false,
+                JsonValueKind.String => el.GetString(),
+                JsonValueKind.Number => el.GetInt64(),
+                JsonValueKind.True => true,
+                JsonValueKind.False => false,
                 _ => el.ToString()
             };
         }

@@ -1,5 +1,3 @@
-using System.Text.Json.Serialization;
-
 namespace PleasePayMe.Api.Contracts;
 
 // Простые DTO для HTTP API (не смешиваем с Domain)

@@ -4,7 +4,6 @@ using PleasePayMe.Api.Auth;
 using PleasePayMe.Api.Contracts;
 using PleasePayMe.Api.Mapping;
 using PleasePayMe.Application.Abstractions;
-using PleasePayMe.Infrastructure.Admin;
 
 namespace PleasePayMe.Api.Controllers;
 

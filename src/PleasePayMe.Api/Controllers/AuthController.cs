@@ -66,10 +66,9 @@ public sealed class AuthController : ControllerBase
         var userId = YandexIdentity.ToInternalUserId(yandexUser.YandexId);
 
         var token = jwtIssuer.CreateAccessToken(userId, yandexUser.FirstName, yandexUser.LastName, yandexUser.Login);
-        var out_ = new AuthSessionOut(
+        return Ok(new AuthSessionOut(
             token,
-            new AuthUserOut(userId, yandexUser.FirstName, yandexUser.LastName, yandexUser.Login, yandexUser.PhotoUrl));
-        return Ok(out_);
+            new AuthUserOut(userId, yandexUser.FirstName, yandexUser.LastName, yandexUser.Login, yandexUser.PhotoUrl)));
     }
 
     [HttpPost("internal")]
@@ -84,19 +83,19 @@ public sealed class AuthController : ControllerBase
             return BadRequest(new { detail = "user_id is required" });
 
         using var scope = HttpContext.RequestServices.CreateScope();
-        var users = scope.ServiceProvider.GetRequiredService<ITelegramLinkService>();
+        var links = scope.ServiceProvider.GetRequiredService<ITelegramLinkService>();
         var jwtIssuer = scope.ServiceProvider.GetRequiredService<JwtTokenService>();
 
         // Only users who already linked Telegram get a session here; unknown ids get 401 with the
         // link that signs them in with Yandex.
-        var existing = await users.FindYandexUserIdAsync(body.UserId, cancellationToken);
+        var existing = await links.FindYandexUserIdAsync(body.UserId, cancellationToken);
         if (existing is null)
         {
             var opts = scope.ServiceProvider.GetRequiredService<IOptions<AppOptions>>().Value;
             return Unauthorized(new TelegramLinkRequiredOut(
                 "Сначала привяжите Telegram в мини-аппе: вход через Яндекс → «Привязать Telegram».",
                 "telegram_link_required",
-                opts.TelegramYandexLoginUrl(await users.CreateOrReuseChallengeTokenAsync(body.UserId, cancellationToken))));
+                opts.TelegramYandexLoginUrl(await links.CreateOrReuseChallengeTokenAsync(body.UserId, cancellationToken))));
         }
 
         // The session subject is the linked Yandex user, so the bot and the web share one account's

@@ -133,7 +133,7 @@ public sealed partial class MeController : ControllerBase
         return NoContent();
     }
 
-    // --- selected/current budget (MVP) ---
+    // --- selected/current budget ---
 
     [HttpPost("budgets/{budgetId:long}/select")]
     public async Task<ActionResult<BudgetStatusOut>> Select(long budgetId, CancellationToken ct)
